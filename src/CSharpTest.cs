@@ -262,7 +262,7 @@ namespace TestExample
         {
             string strFromByte = Encoding.UTF8.GetString(data);
             string str = $"hello, '{strFromByte}'";
-            Console.WriteLine(Encoding.UTF8.GetBytes(str));
+            Console.WriteLine(str);
         }
 
         public static string StaticHandler(string name)
