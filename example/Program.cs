@@ -37,7 +37,10 @@ namespace Example
             var target = method.IsStatic ? null : Activator.CreateInstance(type);
             switch (method.Invoke(target, BindingFlags.DoNotWrapExceptions, null, args, null))
             {
-                case MemoryStream stream: return stream.ToArray();
+                case Stream stream:
+                    var output = new MemoryStream();
+                    stream.CopyTo(output);
+                    return output.ToArray();
                 case byte[] bytes: return bytes;
                 case string text: return Encoding.UTF8.GetBytes(text);
                 default: return new byte[0];

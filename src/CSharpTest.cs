@@ -156,7 +156,6 @@ namespace TestExample
             }
 
             streamOut.Seek(0, SeekOrigin.Begin);
-            streamOut.Close();
             return streamOut;
         }
 

@@ -43,6 +43,17 @@ namespace Tests
             Assert.Throws<JsonReaderException>(() => Run("ContextHandlerSerializer", "not json"));
         }
 
+        public static Stream BufferedHandler(string payload)
+        {
+            return new BufferedStream(new MemoryStream(Encoding.UTF8.GetBytes(payload)));
+        }
+
+        [Fact]
+        public void AnyReturnedStreamIsRead()
+        {
+            Assert.Equal("abc", Encoding.UTF8.GetString(Program.Invoke("Tests::Tests.HandlerTests::BufferedHandler", Encoding.UTF8.GetBytes("abc"))));
+        }
+
         [Theory]
         [InlineData("ContextHanlderSim", "abc", "hello message:abc")]
         [InlineData("ByteHandler", "abc", "hello, 'abc'(byte[] type)")]
