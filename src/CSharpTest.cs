@@ -165,8 +165,8 @@ namespace TestExample
             logger.Logf("CSharp runtime test(v1.0.2)");
 
             var serializer = new JsonSerializer();
-            TestJson anon = serializer.Deserialize<TestJson>(input);
-            if(anon != null) logger.Logf("json Deserialize KetTest={0}", anon.KetTest);
+            TestJson inputJson = serializer.Deserialize<TestJson>(input);
+            if(inputJson != null) logger.Logf("json Deserialize KetTest={0}", inputJson.KetTest);
 
             var payload = @"{
     'body': '',
@@ -207,10 +207,10 @@ namespace TestExample
 }";
             var bytesRequest = System.Text.Encoding.UTF8.GetBytes(payload);
             MemoryStream memoryStream = new MemoryStream(bytesRequest);
-            var anon2 = serializer.Deserialize<TestJson>(memoryStream);       
+            var payloadJson = serializer.Deserialize<TestJson>(memoryStream);       
 
             //通用serializer/deserialize测试
-            return serializer.Serialize<TestJson>(anon2);
+            return serializer.Serialize<TestJson>(payloadJson);
         }
 
         public Stream ContextHanlderSim(Stream input, IFunctionContext context)
