@@ -271,9 +271,7 @@ namespace TestExample
         
         public byte[] NoParamHandler()
         {
-            byte[] data;
-            data = Encoding.UTF8.GetBytes("no param");
-            return data;
+            return Encoding.UTF8.GetBytes("no param");
         }
     }
 
